@@ -194,7 +194,7 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.IecVarAccessBrowse
 
         internal void BrowsingDisconnect(IecVarAccessBrowsingProxyObject browsing)
         {
-            HelpSimpleCommand(browsing, ProxyCommandId.BrowsingDisconnect, "Disonnect");
+            HelpSimpleCommand(browsing, ProxyCommandId.BrowsingDisconnect, "Disconnect");
         }
 
         internal ErrorCodes BrowsingUploadFile(IecVarAccessBrowsingProxyObject browsing, string filepathPlc, string filepathHost)
