@@ -78,22 +78,45 @@ namespace IecVarAccessBrowsingProxy
             }
 
             ulong handle = s_in.ReadUInt64();
-            Browsing browsing;
-            s_browsings.TryGetValue(handle, out browsing);
-            Plc browseResult;
-            s_browseResults.TryGetValue(handle, out browseResult);
+            string[] arguments = new string[command == ProxyCommandId.BrowsingUploadFile ? 2
+                : command == ProxyCommandId.BrowsingConfigure || command == ProxyCommandId.BrowsingSetLogFile ? 1 : 0];
+            for (int i = 0; i < arguments.Length; i++)
+            {
+                arguments[i] = s_in.ReadString();
+            }
+
+            // the commands on a browse result, and the destroying ones
             switch (command)
             {
                 case ProxyCommandId.BrowsingDestroy:
                     return Answer(s_browsings.Remove(handle) ? ErrorCodes.OK : ErrorCodes.InvalidHandle);
 
-                case ProxyCommandId.BrowsingConfigure:
-                    string ini = s_in.ReadString();
-                    if (browsing == null)
+                case ProxyCommandId.BrowseFinish:
+                    return Answer(s_browseResults.Remove(handle) ? ErrorCodes.OK : ErrorCodes.InvalidHandle);
+
+                case ProxyCommandId.BrowseGetApplications:
+                case ProxyCommandId.BrowseGetVariableInfos:
+                case ProxyCommandId.BrowseGetEnumTypeInfos:
+                    Plc browseResult;
+                    if (!s_browseResults.TryGetValue(handle, out browseResult))
                     {
                         return Answer(ErrorCodes.InvalidHandle);
                     }
-                    foreach (string line in ini.Split('\n'))
+                    Answer(ErrorCodes.OK);
+                    WriteBrowseResult(command, browseResult);
+                    return ErrorCodes.OK;
+            }
+
+            // the commands on a browsing
+            Browsing browsing;
+            if (!s_browsings.TryGetValue(handle, out browsing))
+            {
+                return Answer(ErrorCodes.InvalidHandle);
+            }
+            switch (command)
+            {
+                case ProxyCommandId.BrowsingConfigure:
+                    foreach (string line in arguments[0].Split('\n'))
                     {
                         string[] keyValue = line.Trim().Split('=', 2);
                         if (keyValue.Length == 2 && keyValue[0].Trim().Equals("SymbolFile", StringComparison.OrdinalIgnoreCase))
@@ -104,19 +127,10 @@ namespace IecVarAccessBrowsingProxy
                     return Answer(browsing.SymbolFile == null ? ErrorCodes.NotConfigured : ErrorCodes.OK);
 
                 case ProxyCommandId.BrowsingSetLogFile:
-                    string logFile = s_in.ReadString();
-                    if (browsing == null)
-                    {
-                        return Answer(ErrorCodes.InvalidHandle);
-                    }
-                    s_logFile = logFile;
+                    s_logFile = arguments[0];
                     return Answer(ErrorCodes.OK);
 
                 case ProxyCommandId.BrowsingConnect:
-                    if (browsing == null)
-                    {
-                        return Answer(ErrorCodes.InvalidHandle);
-                    }
                     if (browsing.SymbolFile == null)
                     {
                         return Answer(ErrorCodes.NotConfigured);
@@ -129,37 +143,23 @@ namespace IecVarAccessBrowsingProxy
                     return Answer(ErrorCodes.OK);
 
                 case ProxyCommandId.BrowsingDisconnect:
-                    if (browsing == null)
-                    {
-                        return Answer(ErrorCodes.InvalidHandle);
-                    }
                     browsing.Plc = null;
                     return Answer(ErrorCodes.OK);
 
                 case ProxyCommandId.BrowsingUploadFile:
-                    string plcPath = s_in.ReadString();
-                    string hostPath = s_in.ReadString();
-                    if (browsing == null)
-                    {
-                        return Answer(ErrorCodes.InvalidHandle);
-                    }
                     if (browsing.Plc == null)
                     {
                         return Answer(ErrorCodes.NotAuthenticated);
                     }
-                    string source = Path.Combine(browsing.Plc.Folder, plcPath);
+                    string source = Path.Combine(browsing.Plc.Folder, arguments[0]);
                     if (!File.Exists(source))
                     {
                         return Answer(ErrorCodes.FileNotFound);
                     }
-                    File.Copy(source, hostPath, true);
+                    File.Copy(source, arguments[1], true);
                     return Answer(ErrorCodes.OK);
 
                 case ProxyCommandId.BrowseStart:
-                    if (browsing == null)
-                    {
-                        return Answer(ErrorCodes.InvalidHandle);
-                    }
                     if (browsing.Plc == null)
                     {
                         return Answer(ErrorCodes.NotAuthenticated);
@@ -167,20 +167,6 @@ namespace IecVarAccessBrowsingProxy
                     s_browseResults.Add(s_nextHandle, browsing.Plc);
                     Answer(ErrorCodes.OK);
                     s_out.Write(s_nextHandle++);
-                    return ErrorCodes.OK;
-
-                case ProxyCommandId.BrowseFinish:
-                    return Answer(s_browseResults.Remove(handle) ? ErrorCodes.OK : ErrorCodes.InvalidHandle);
-
-                case ProxyCommandId.BrowseGetApplications:
-                case ProxyCommandId.BrowseGetVariableInfos:
-                case ProxyCommandId.BrowseGetEnumTypeInfos:
-                    if (browseResult == null)
-                    {
-                        return Answer(ErrorCodes.InvalidHandle);
-                    }
-                    Answer(ErrorCodes.OK);
-                    WriteBrowseResult(command, browseResult);
                     return ErrorCodes.OK;
 
                 default:
