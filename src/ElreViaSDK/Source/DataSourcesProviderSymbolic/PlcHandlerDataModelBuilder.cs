@@ -45,7 +45,7 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.DataModel
 
 		public bool UseValidTypeNames 
 		{ 
-			get { return _typeTable.ExplictlyCreatedTypeNames.Count > 0; }
+			get { return _typeTable.ExplicitlyCreatedTypeNames.Count > 0; }
 		}
 
 		#endregion
@@ -103,7 +103,7 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.DataModel
 						if (otherType.ComponentCount != curType.ComponentCount)
 							break; // cur type has less components than cur other type
 						
-						if (_builder._typeTable.ExplictlyCreatedTypeNames.Contains(otherType.Name))
+						if (_builder._typeTable.ExplicitlyCreatedTypeNames.Contains(otherType.Name))
 							continue;
 
 						if (!AreStructTypesSimilar (curType, otherType))
@@ -117,8 +117,8 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.DataModel
 				}
 
 				if (_dictReplacements.Count > 0) {
-					var adapter = new StructuredTypesReplacer (this);
-					adapter.Execute (_builder.ToplevelVariables);
+					var replacer = new StructuredTypesReplacer (this);
+					replacer.Execute (_builder.ToplevelVariables);
 				}
 			}
 
@@ -155,12 +155,12 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.DataModel
 					return AreStringTypesSimilar ((PlcHandlerFixedSizeStringType)cur, (PlcHandlerFixedSizeStringType)other);
 
 				if (curType.Class == TypeClass.TypeEnum)
-					return AreEnumTypesSimiliar ((PlcHandlerEnumType)cur, (PlcHandlerEnumType)other);
+					return AreEnumTypesSimilar ((PlcHandlerEnumType)cur, (PlcHandlerEnumType)other);
 
 				return true;
 			}
 
-			bool AreEnumTypesSimiliar (PlcHandlerEnumType cur, PlcHandlerEnumType other)
+			bool AreEnumTypesSimilar (PlcHandlerEnumType cur, PlcHandlerEnumType other)
 			{
 				if (!cur.BaseType.Name.Equals (other.BaseType.Name, StringComparison.OrdinalIgnoreCase))
 					return false;
@@ -269,9 +269,9 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.DataModel
 					FillLockedTypeNumbers (_optLastBrowseInfo);
 			}
 
-			internal HashSet<string> ExplictlyCreatedTypeNames 
+			internal HashSet<string> ExplicitlyCreatedTypeNames 
 			{ 
-				get { return _explictlyCreatedStructs; }
+				get { return _explicitlyCreatedStructs; }
 			}
 
 			void FillLockedTypeNumbers (IVariablesAndDataTypes lastBrowseInfo)
@@ -368,7 +368,7 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.DataModel
 				if (!_types.TryGetValue (new ExpressionKey (expr), out type))
 				{	
 					_types.Add (new ExpressionKey (expr), new PlcHandlerStructureType (typeName));
-					_explictlyCreatedStructs.Add (typeName);
+					_explicitlyCreatedStructs.Add (typeName);
 					AddUsedTypeName (typeName);
 				}
 			}
@@ -388,7 +388,7 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.DataModel
 			readonly Dictionary<ExpressionKey, PlcHandlerType> _types = new Dictionary<ExpressionKey, PlcHandlerType> ();
 			readonly HashSet<int> _lockedTypeNumbers = new HashSet<int> ();
 			readonly HashSet<int> _alreadyUsedTypeNumbers = new HashSet<int> ();
-			readonly HashSet<string> _explictlyCreatedStructs = new HashSet<string> (StringComparer.OrdinalIgnoreCase);
+			readonly HashSet<string> _explicitlyCreatedStructs = new HashSet<string> (StringComparer.OrdinalIgnoreCase);
 			readonly IVariablesAndDataTypes _optLastBrowseInfo;
 			int _typeNameCounter;
 
@@ -421,7 +421,7 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.DataModel
 				bool firstExpr = true;
 				foreach (PlcHandlerHelpExpression expr in preExprs) 
 				{
-					if (expr == IMPLCIT_TOPLEVEL_EXPR)
+					if (expr == IMPLICIT_TOPLEVEL_EXPR)
 						continue;
 
 					if (firstExpr) 
@@ -485,8 +485,8 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.DataModel
 
 		const IecVarAccessTypeClassFlags IGNORED_TYPEFLAGS = IecVarAccessTypeClassFlags.Array | IecVarAccessTypeClassFlags.Pointer;
 
-		static readonly PlcHandlerHelpExpressionCompo IMPLCIT_TOPLEVEL_EXPR = new PlcHandlerHelpExpressionCompo (new PlcHandlerItemToken (IMPLICT_TOPLEVEL_TYPE, PlcHandlerItemTokenType.Identifier));
-		const string IMPLICT_TOPLEVEL_TYPE = "@@@IMPLICIT_TOPLEVEL@@@";
+		static readonly PlcHandlerHelpExpressionCompo IMPLICIT_TOPLEVEL_EXPR = new PlcHandlerHelpExpressionCompo (new PlcHandlerItemToken (IMPLICIT_TOPLEVEL_TYPE, PlcHandlerItemTokenType.Identifier));
+		const string IMPLICIT_TOPLEVEL_TYPE = "@@@IMPLICIT_TOPLEVEL@@@";
 		internal const string GENERATED_TYPEPATTERN = "GeneratedType_{0}";
 		internal static readonly Regex REGEX_GENERATED_TYPENAME = new Regex(@"GeneratedType_(\d+)");
 
@@ -529,7 +529,7 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.DataModel
 		private void DeriveToplevelVariables ()
 		{
 			PlcHandlerType type;
-			if (_typeTable.TryGetType(new PlcHandlerHelpExpression[] {IMPLCIT_TOPLEVEL_EXPR}, out type))
+			if (_typeTable.TryGetType(new PlcHandlerHelpExpression[] {IMPLICIT_TOPLEVEL_EXPR}, out type))
 			{
 				var structType = type as PlcHandlerStructureType;
 				foreach (var variable in structType.Components)
@@ -566,7 +566,7 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.DataModel
 		private void EvaluateExpression (IEnumerable<PlcHandlerHelpExpression> subExprs, IecVarAccessBrowsingSymbolInfo symbol, ICollection<string> errors)
 		{
 			var preExprs = new List<PlcHandlerHelpExpression>();
-			preExprs.Add (IMPLCIT_TOPLEVEL_EXPR);			
+			preExprs.Add (IMPLICIT_TOPLEVEL_EXPR);			
 			if (IsAcceptedUserdefSymbol (symbol))
 			{
 				_typeTable.AssureExplicitStructType (preExprs.Concat(subExprs), symbol.TypeName);
