@@ -21,7 +21,7 @@ namespace PELTELOR.ElreVia.DataSourcesProviderSymbolic.IecVarAccessBrowse
 
         internal bool IsShutdown { get { return _shutdown; } }
 
-        private IecVarAccessBrowsingProxy() : base()
+        private IecVarAccessBrowsingProxy()
         {
             APEnvironment.Engine.Exiting += OnEngineExiting;
         }
